@@ -22,6 +22,12 @@ namespace RalbeTra.Storage
                      + ";Pooling=true;FailIfMissing=false;";
         }
 
+        // 书的完整路径，使历史、位置与书签的键在每次打开时一致；null 或空原样返回。
+        public static string NormalizeFilePath(string path)
+        {
+            return string.IsNullOrEmpty(path) ? path : System.IO.Path.GetFullPath(path);
+        }
+
         // 删除旧版遗留的表，返回被删的表名，便于调试。
         public List<string> DropLegacyTables()
         {
