@@ -42,6 +42,7 @@ namespace Ixtara.Utils
         {
             string ext = Path.GetExtension(path).ToLowerInvariant();
             if (ext == ".epub") return EngineServices.Current.EpubToPlainText(path);
+            if (ext == ".mobi") return MobiReader.Read(path);
             return Decode(File.ReadAllBytes(path));
         }
 
