@@ -433,6 +433,11 @@ namespace RalbeTra
             Title = DisplayTitle(_cfg.WindowTitle);
             if (_nIcon != null)
                 _nIcon.Text = Title;
+            if (!string.IsNullOrEmpty(_cfg.WindowIcoPath) && File.Exists(_cfg.WindowIcoPath))
+            {
+                try { Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri(_cfg.WindowIcoPath)); }
+                catch { }
+            }
 
             System.Windows.Media.Color fg = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(CfgFontColor);
             System.Windows.Media.Color fgHi = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(CfgFontHighColor);
@@ -1359,6 +1364,9 @@ namespace RalbeTra
                     _streamAppendLine = _currentLine + 1;
                     _streamAppendOffset = 0;
                     _streamNeedGap = true;
+                    _streamLineIdx.Add(_streamAppendLine);
+                    _streamLineStartChar.Add((_streamText ?? "").Length);
+                    _streamStarts.Add(MeasureTextWidth(_streamText ?? ""));
                 }
 
                 if (_streamNeedGap)
@@ -2195,6 +2203,9 @@ namespace RalbeTra
 
         private void Window_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            // 双击隐藏: hides the reader as the boss key does.
+            if (_cfg != null && _cfg.HideDbClick == 1)
+                RunCommand("boss");
             e.Handled = true;
         }
 
@@ -4098,12 +4109,6 @@ namespace RalbeTra
                 _nIcon.Visible = _cfg.ShowIcon > 0;
             ShowInTaskbar = _cfg.ShowIcon == 0 || _cfg.HideTaskbar == 0;
 
-            if (!string.IsNullOrEmpty(_cfg.WindowIcoPath) && File.Exists(_cfg.WindowIcoPath))
-            {
-                try { Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri(_cfg.WindowIcoPath)); }
-                catch { }
-            }
-
             RegisterHotKeys();
             ApplyChromeMode();
             ApplyResizeGrip();
@@ -4124,21 +4129,35 @@ namespace RalbeTra
         }
 
         /// <summary>
-        /// Compares against the Key name, ignoring case; PgUp and PgDn are accepted for PageUp and
-        /// PageDown.
+        /// Compares by key value; a stored digit matches both the main-row and the keypad key.
         /// </summary>
         private static bool IsCfgKey(Key key, string cfgLetter)
         {
-            if (string.IsNullOrEmpty(cfgLetter))
-                return false;
-            string raw = cfgLetter.Trim();
+            Key k = KeyOf(cfgLetter);
+            if (k >= Key.D0 && k <= Key.D9 && key == Key.NumPad0 + (k - Key.D0))
+                return true;
+            return k != Key.None && key == k;
+        }
+
+        /// <summary>
+        /// Parses a stored key name: "0"-"9" are the main-row digits, PgUp, PgDn and Enter are
+        /// PageUp, PageDown and Return, and other names parse as the Key name, ignoring case.
+        /// </summary>
+        private static Key KeyOf(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+                return Key.None;
+            string raw = name.Trim();
+            if (raw.Length == 1 && raw[0] >= '0' && raw[0] <= '9')
+                return Key.D0 + (raw[0] - '0');
             if (raw.Equals("PgUp", StringComparison.OrdinalIgnoreCase))
                 raw = "PageUp";
             else if (raw.Equals("PgDn", StringComparison.OrdinalIgnoreCase))
                 raw = "PageDown";
-            else if (raw.Equals("Space", StringComparison.OrdinalIgnoreCase))
-                raw = "Space";
-            return key.ToString().Equals(raw, StringComparison.OrdinalIgnoreCase);
+            else if (raw.Equals("Enter", StringComparison.OrdinalIgnoreCase))
+                raw = "Return";
+            Key k;
+            return Enum.TryParse(raw, true, out k) ? k : Key.None;
         }
 
         /// <summary>
@@ -4156,15 +4175,12 @@ namespace RalbeTra
         }
 
         /// <summary>
-        /// The first character, uppercased, is used as the virtual key. This works for letters and
-        /// digits, whose key codes equal their character codes; e.g. "s" gives 0x53.
+        /// The virtual key of the stored key name, e.g. "s" gives 0x53 and "F5" 0x74; an unknown
+        /// or empty name gives 0.
         /// </summary>
         private static uint VkOf(string letter)
         {
-            if (string.IsNullOrEmpty(letter))
-                return 0;
-            char c = char.ToUpper(letter.Trim()[0]);
-            return (uint)c;
+            return (uint)KeyInterop.VirtualKeyFromKey(KeyOf(letter));
         }
 
         /// <summary>

@@ -94,6 +94,16 @@ namespace RalbeTra.Dialogs
                     win.Close();
                 }
             };
+            // Delete on a selected row returns -(index + 1), which the caller deletes.
+            lv.KeyDown += (s, e) =>
+            {
+                if (e.Key == Key.Delete && lv.SelectedIndex >= 0)
+                {
+                    picked = -(lv.SelectedIndex + 1);
+                    win.DialogResult = true;
+                    win.Close();
+                }
+            };
 
             win.ShowDialog();
             return picked;

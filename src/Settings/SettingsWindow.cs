@@ -291,6 +291,9 @@ namespace RalbeTra.Settings
             m.KeyAuto2 = ComboText(ddlKeyAuto2);
             m.KeyVoice1 = ComboText(ddlKeyVoice1);
             m.KeyVoice2 = ComboText(ddlKeyVoice2);
+            // The page keys are set in 快捷键设置, not here, so they are carried over too.
+            m.KeyPageUp = _model.KeyPageUp;
+            m.KeyPageDown = _model.KeyPageDown;
 
             m.AutoSpeed = (int)sliderAutoSpeed.Value;
             // AutoResume is 1 unless the checkbox exists and is unchecked, so a missing checkbox
