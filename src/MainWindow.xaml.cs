@@ -4140,8 +4140,8 @@ namespace RalbeTra
         }
 
         /// <summary>
-        /// Parses a stored key name: "0"-"9" are the main-row digits, PgUp, PgDn and Enter are
-        /// PageUp, PageDown and Return, and other names parse as the Key name, ignoring case.
+        /// Parses a stored key name: "0"-"9" are the main-row digits, PgUp and PgDn are PageUp and
+        /// PageDown, and other names (Enter, Space, F5...) parse as the Key name, ignoring case.
         /// </summary>
         private static Key KeyOf(string name)
         {
@@ -4154,8 +4154,6 @@ namespace RalbeTra
                 raw = "PageUp";
             else if (raw.Equals("PgDn", StringComparison.OrdinalIgnoreCase))
                 raw = "PageDown";
-            else if (raw.Equals("Enter", StringComparison.OrdinalIgnoreCase))
-                raw = "Return";
             Key k;
             return Enum.TryParse(raw, true, out k) ? k : Key.None;
         }
