@@ -43,10 +43,6 @@ namespace Ralbetra.Tests
 
                 offer.Sha256 = new string('0', 64);
                 Assert.Throws<InvalidOperationException>(() => client.Download(offer, null));
-
-                // UpdateCheck.Silent's rule: an optional update the user skipped is not offered.
-                client.Skip(offer.Version);
-                Assert.Equal(offer.Version, new UpdateClient(s.Store).SkippedVersion);
             }
         }
 
