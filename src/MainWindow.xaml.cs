@@ -2113,6 +2113,8 @@ namespace RalbeTra
             }
 
             _streamAtEnd = false;
+            if (_currentLine > 0)
+                ReadLineUp();
         }
 
         /// <summary>
@@ -2692,12 +2694,14 @@ namespace RalbeTra
                     int es = Int(Get("UI", "EdgeSnap", "1"));
                     SaveSettingsInt("UI", "EdgeSnap", es == 0 ? 1 : 0);
                     Util.AddLog("边缘吸附 " + (es != 0 ? "关闭" : "开启"));
+                    BuildInkMenu();
                     break;
                 case "focus":
                     _focusEnabled = !_focusEnabled;
                     SaveSettingsInt("UI", "FocusMode", _focusEnabled ? 1 : 0);
                     if (!_focusEnabled) ExitFocus();
                     Util.AddLog("专注模式 " + (_focusEnabled ? "开启" : "关闭"));
+                    BuildInkMenu();
                     break;
                 case "member":
                     OpenMembership();
