@@ -253,6 +253,9 @@ namespace RalbeTra
                             string pp = NormalizeExecutablePath(GetProcessPath(p));
                             // When this process's own path is unknown, nothing is killed.
                             if (string.IsNullOrEmpty(currentPath) || !string.Equals(pp, currentPath, StringComparison.OrdinalIgnoreCase)) continue;
+                            // A copy still starting (no window yet) or busy for less than the
+                            // system's 5 s hang limit counts as responding and is left running.
+                            if (p.Responding) continue;
                             p.Kill(); killed = true;
                         }
                         catch { }
