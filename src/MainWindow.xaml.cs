@@ -297,14 +297,11 @@ namespace RalbeTra
         }
 
         /// <summary>
-        /// Reads settings into fields. The fix-ups below only change stored keys, and
-        /// AutoSpeedFixed2 marks that the speed reset has run so it happens once.
+        /// Reads settings into fields. The fix-ups below only change stored keys, before the model
+        /// reads them, and AutoSpeedFixed2 marks that the speed reset has run so it happens once.
         /// </summary>
         private void LoadSettings()
         {
-            _cfg = SettingsModel.Load(_store);
-            CfgFontSize = _cfg.FontSize;
-
             try
             {
                 // Repair old default colours once.
@@ -320,6 +317,8 @@ namespace RalbeTra
                 }
             }
             catch { }
+            _cfg = SettingsModel.Load(_store);
+            CfgFontSize = _cfg.FontSize;
 
             CfgFontColor = _cfg.FontColor;
             CfgFontHighColor = _cfg.FontHighColor;
@@ -624,7 +623,8 @@ namespace RalbeTra
             try
             {
                 _hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-                EnsureResizableFrame();
+                if (ResizeMode != System.Windows.ResizeMode.NoResize)
+                    EnsureResizableFrame();
                 RegisterHotKeys();
                 System.Windows.Interop.HwndSource src = System.Windows.PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
                 src.AddHook(new System.Windows.Interop.HwndSourceHook(WndProc));
@@ -1453,9 +1453,10 @@ namespace RalbeTra
 
         /// <summary>
         /// Word-wraps text by measuring one more character at a time, breaking just before the
-        /// character that makes the line wider than width and adding "\r\n" per row. Returns
-        /// textLine plus the rows produced, and an empty text still counts as one row. Example:
-        /// with textLine 0, a text that needs two breaks returns 3.
+        /// character that makes the line wider than width and adding "\r\n" per row; a row's first
+        /// character stays even when it alone is wider. Returns textLine plus the rows produced,
+        /// and an empty text still counts as one row. Example: with textLine 0, a text that needs
+        /// two breaks returns 3.
         /// </summary>
         private int FormatTbMutText(string text, System.Windows.Media.Typeface typeFace, double fontSize, int width, int textLine, ref string fText)
         {
@@ -1471,7 +1472,7 @@ namespace RalbeTra
                     fontSize,
                     System.Windows.Media.Brushes.Black) { };
 
-                if (ft.Width > width)
+                if (ft.Width > width && i > 0)
                 {
                     fText += text.Substring(0, i) + "\r\n";
                     return FormatTbMutText(text.Substring(i), typeFace, fontSize, width, textLine + 1, ref fText);
@@ -1849,11 +1850,14 @@ namespace RalbeTra
                     return;
                 }
 
+                // Screen areas are in physical pixels, the saved position in device-independent
+                // units.
+                DpiScale dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
                 bool visible = System.Linq.Enumerable.Any(System.Windows.Forms.Screen.AllScreens, screen =>
                 {
                     System.Drawing.Rectangle wa = screen.WorkingArea;
-                    return left < wa.Right - 40 && left + Width > wa.Left + 40 &&
-                           top < wa.Bottom - 24 && top + Height > wa.Top + 24;
+                    return left < wa.Right / dpi.DpiScaleX - 40 && left + Width > wa.Left / dpi.DpiScaleX + 40 &&
+                           top < wa.Bottom / dpi.DpiScaleY - 24 && top + Height > wa.Top / dpi.DpiScaleY + 24;
                 });
                 if (visible)
                 {
@@ -4433,7 +4437,8 @@ namespace RalbeTra
         }
 
         /// <summary>
-        /// Stops speech and, in single-line mode, restarts the stream from the current line.
+        /// Stops speech. When voice was on, the single-line stream restarts from the current line
+        /// and the voice layout is undone; otherwise a scrolled stream keeps its place.
         /// Auto-scroll state is left alone; StopAuto handles that.
         /// </summary>
         private void StopSpeak()
@@ -4445,6 +4450,7 @@ namespace RalbeTra
                 {
                     try { InitStreamTracking(); } catch { }
                 }
+                RestoreTextLayout();
             }
             _voiceScrollPx = 0;
             try
@@ -4457,7 +4463,6 @@ namespace RalbeTra
             }
             lblFocus.Text = "";
             lblLast.Text = "";
-            RestoreTextLayout();
             if (_mod == 1)
                 HighlightMutSpeakingLine();
         }
