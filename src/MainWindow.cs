@@ -202,8 +202,6 @@ namespace RalbeTra
 
         private void LoadSettings()
         {
-            _cfg = SettingsModel.Load(_store);
-            CfgFontSize = _cfg.FontSize;
             try
             {
                 // 自动修复：旧版本的亮蓝背景改为小麦色，白色字体改为黑色
@@ -224,6 +222,8 @@ namespace RalbeTra
                 }
             }
             catch { }
+            _cfg = SettingsModel.Load(_store);
+            CfgFontSize = _cfg.FontSize;
             CfgFontColor = _cfg.FontColor;
             CfgFontHighColor = _cfg.FontHighColor;
             CfgBackColor = _cfg.BackGroundColor;
@@ -421,8 +421,8 @@ namespace RalbeTra
             try {
                 _hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
                 // Adds WS_SIZEBOX to the borderless window's style so the OS resize border works
-                // with WindowStyle.None.
-                EnsureResizableFrame();
+                // with WindowStyle.None, unless resizing is off.
+                if (ResizeMode != ResizeMode.NoResize) EnsureResizableFrame();
                 RegisterHotKeys();
                 (PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource).AddHook(WndProc);
             } catch (Exception ex) { Util.AddLog("HotKey: " + ex.Message); }
@@ -916,6 +916,9 @@ namespace RalbeTra
                     _streamAppendLine = _currentLine + 1;
                     _streamAppendOffset = 0;
                     _streamNeedGap = true;
+                    _streamLineIdx.Add(_streamAppendLine);
+                    _streamLineStartChar.Add((_streamText ?? "").Length);
+                    _streamStarts.Add(MeasureTextWidth(_streamText ?? ""));
                 }
                 if (_streamNeedGap)
                 {
@@ -1014,7 +1017,7 @@ namespace RalbeTra
                 tmpText += text[i];
                 var ft = new System.Windows.Media.FormattedText(tmpText, System.Globalization.CultureInfo.CurrentUICulture,
                     System.Windows.FlowDirection.LeftToRight, typeFace, fontSize, System.Windows.Media.Brushes.Black);
-                if (ft.Width > width)
+                if (ft.Width > width && i > 0)
                 {
                     fText += text.Substring(0, i) + "\r\n";
                     // Substring(0, i) excludes the character that overflowed; that character
@@ -1410,6 +1413,7 @@ namespace RalbeTra
                 }
             }
             _streamAtEnd = false;
+            if (_currentLine > 0) ReadLineUp();
         }
 
         /// <summary>PreviewMouseWheel:在 Window 先处理滚轮并 Handled=true，不再被任何内层 ScrollViewer 消费。</summary>
@@ -2748,11 +2752,11 @@ namespace RalbeTra
         {
             // Clearing _autoMod comes before cancelling, so progress events still queued see
             // speech mode off and leave the labels alone.
-            if (_autoMod == 2) _autoMod = 0;
+            // Only the voice layout is undone, so a scrolled single-line stream keeps its place.
+            if (_autoMod == 2) { _autoMod = 0; RestoreTextLayout(); }
             try { if (_speech != null) _speech.SpeakAsyncCancelAll(); } catch { }
             lblFocus.Text = "";
             lblLast.Text = "";
-            RestoreTextLayout();
         }
     }
 }

@@ -63,12 +63,13 @@ namespace RalbeTra.Membership
 
             // 分享包：已生成就显示「打开文件夹」
             RefreshShareButton();
-            // Runs last so the startup notice replaces any message the refresh above just wrote. A
-            // successful login later overwrites it again.
-            ShowNotice();
 
             // 没登录才需要图形验证码
             if (!_client.LoggedIn) LoadCaptcha();
+
+            // Runs last so the startup notice replaces any message the refresh and captcha above
+            // just wrote. A successful login later overwrites it again.
+            ShowNotice();
         }
 
         private void RefreshAccountPane()
