@@ -243,12 +243,13 @@ namespace RalbeTra.Dialogs
         }
 
         /// <summary>
-        /// Key.System counts as a modifier because Alt chords are reported that way.
+        /// Key.System counts as a modifier because Alt chords are reported that way; F10 alone is
+        /// reported as a system key too and is not one.
         /// </summary>
         private static bool HasModifier(KeyEventArgs e)
         {
             if (e.KeyboardDevice.Modifiers != ModifierKeys.None) return true;
-            return e.Key == Key.System;
+            return e.Key == Key.System && e.SystemKey != Key.F10;
         }
 
         private void CancelCapture()
@@ -263,7 +264,7 @@ namespace RalbeTra.Dialogs
         {
             ModifierKeys flags = e.KeyboardDevice.Modifiers;
             // Same rule as HasModifier: a system key means Alt is held.
-            if (e.Key == Key.System) flags |= ModifierKeys.Alt;
+            if (e.Key == Key.System && e.SystemKey != Key.F10) flags |= ModifierKeys.Alt;
             return ModifierName(flags, null);
         }
 

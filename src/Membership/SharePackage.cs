@@ -171,7 +171,7 @@ namespace RalbeTra.Membership
                         FileName = "explorer.exe",
                         Arguments = "/select,\"" + filePath + "\"",
                         UseShellExecute = true
-                    });
+                    })?.Dispose();
             }
             catch { /* 打不开文件夹就算了，不影响已生成的包 */ }
         }

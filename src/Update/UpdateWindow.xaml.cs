@@ -129,6 +129,7 @@ namespace RalbeTra.Update
                 _busy = false;
                 btnNow.IsEnabled = true;
                 btnLater.IsEnabled = true;
+                if (!_offer.Force) btnSkip.IsEnabled = true;
                 Dialogs.InkDialog.Info(this, "更新没有完成", "无法准备升级程序：" + ex.Message, null);
                 return;
             }

@@ -145,7 +145,9 @@ namespace RalbeTra.Update
                 foreach (string dst in replaced)
                 {
                     string oldName = dst + ".oldupdate";
-                    if (File.Exists(oldName)) File.Delete(oldName);
+                    // Every new file is already in place, so a backup that cannot be deleted is
+                    // left for the next update rather than rolling back.
+                    try { if (File.Exists(oldName)) File.Delete(oldName); } catch { }
                 }
             }
             catch
