@@ -2506,7 +2506,7 @@ namespace RalbeTra
                 // SPI_GETWORKAREA gives the primary monitor's work area in physical pixels,
                 // excluding the taskbar. It is divided by the DPI scale to get WPF
                 // device-independent units before comparing with Left/Top.
-                if (!Win32.SystemParametersInfo(0x0030, 0, ref wa, 0)) return;
+                if (!Win32.SystemParametersInfo(Win32.SPI_GETWORKAREA, 0, ref wa, 0)) return;
                 var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
                 double sx = dpi.DpiScaleX <= 0 ? 1 : dpi.DpiScaleX, sy = dpi.DpiScaleY <= 0 ? 1 : dpi.DpiScaleY;
                 double waL = wa.Left / sx, waT = wa.Top / sy, waR = wa.Right / sx, waB = wa.Bottom / sy;

@@ -4054,9 +4054,8 @@ namespace RalbeTra
                 return;
             try
             {
-                const uint SPI_GETWORKAREA = 0x0030;
                 Win32.RECT work = default(Win32.RECT);
-                if (!Win32.SystemParametersInfo(SPI_GETWORKAREA, 0, ref work, 0))
+                if (!Win32.SystemParametersInfo(Win32.SPI_GETWORKAREA, 0, ref work, 0))
                     return;
 
                 DpiScale dpi = VisualTreeHelper.GetDpi(this);

@@ -38,7 +38,7 @@ namespace RalbeTra.Settings
             try
             {
                 var wa = new Win32.RECT();
-                if (Win32.SystemParametersInfo(0x0030 /*SPI_GETWORKAREA*/, 0, ref wa, 0))
+                if (Win32.SystemParametersInfo(Win32.SPI_GETWORKAREA, 0, ref wa, 0))
                 {
                     var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
                     // The work area comes back in physical pixels, so it is divided by the DPI
