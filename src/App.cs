@@ -131,10 +131,10 @@ namespace RalbeTra
             CleanLegacyTemp(dataDir);
 
             var win = new MainWindow(store);
-            win.Args_StartupFile = _startupFile;
+            win.StartupFile = _startupFile;
             win.Show();
             // Called after Show so the book opens in a window that already exists.
-            // Args_StartupFile must be set before this call.
+            // StartupFile must be set before this call.
             win.OpenStartupFile();
             if (_openVoice)
                 win.OpenVoice();

@@ -129,7 +129,7 @@ namespace RalbeTra
             CleanLegacyTemp(dataDir);
 
             var win = new MainWindow(db);
-            win.Args_StartupFile = _startupFile;
+            win.StartupFile = _startupFile;
             // The listener starts before Show, so a wake during startup is queued on the
             // dispatcher.
             StartWakeListener(win);

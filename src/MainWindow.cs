@@ -22,7 +22,7 @@ namespace RalbeTra
 {
     public partial class MainWindow : Window
     {
-        public string Args_StartupFile;
+        public string StartupFile;
 
         private readonly DispatcherTimer _autoTimer;
         private readonly SqliteStore _store;
@@ -76,7 +76,7 @@ namespace RalbeTra
 
         // 快捷键 / 朗读
         private IntPtr _hwnd = IntPtr.Zero;
-        private const int HOTKEY_ID = 786;
+        private const int WM_HOTKEY = 786;
         private SpeechSynthesizer _speech;
         private SettingsModel _cfg;
 
@@ -149,7 +149,7 @@ namespace RalbeTra
 
             _autoTimer = new DispatcherTimer();
             _autoTimer.Tick += AutoReadCycle;
-            _autoTimer_interval();
+            SetAutoTimerInterval();
             _autoTimer.Start();
 
             // 后台预热 SAPI（首次调用有冷启动开销），之后 UI 线程零感知
@@ -170,8 +170,8 @@ namespace RalbeTra
             if (!PromptLoginOnStartup()) return;
 
             // 命令行参数优先；没有参数则续读上次最近文件
-            if (!string.IsNullOrEmpty(Args_StartupFile) && File.Exists(Args_StartupFile)) {
-                OpenText(Args_StartupFile);
+            if (!string.IsNullOrEmpty(StartupFile) && File.Exists(StartupFile)) {
+                OpenText(StartupFile);
                 return;
             }
             if (_cfg != null && _cfg.AutoResume == 0) return;
@@ -262,7 +262,6 @@ namespace RalbeTra
         private string Get(string s, string k, string d) { return _store.GetKey(Sec(s), k, d); }
         private static int Int(string s) { int r; return int.TryParse(s, out r) ? r : 0; }
         private void SaveSettingsInt(string s, string k, int v) { _store.SetKey(Sec(s), k, v.ToString()); }
-        private string GetKey_(string s, string k, string d) { return _store.GetKey(Sec(s), k, d); }
 
         private FontFamily ResolveFontFamily() {
             string fam = _cfg == null ? null : _cfg.FontFamily;
@@ -327,10 +326,10 @@ namespace RalbeTra
             }
             Width = Int(Get("Style", "Width", "525"));
             InitModStyle();
-            _autoTimer_interval();
+            SetAutoTimerInterval();
         }
 
-        private void _autoTimer_interval()
+        private void SetAutoTimerInterval()
         {
             if (_autoTimer != null)
             {
@@ -463,7 +462,6 @@ namespace RalbeTra
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handle)
         {
             // 786 is WM_HOTKEY (0x0312); wParam carries the id given to RegisterHotKey.
-            const int WM_HOTKEY = 786;
             if (msg == WM_HOTKEY)
             {
                 int id = wParam.ToInt32();
@@ -2654,7 +2652,7 @@ namespace RalbeTra
                 try { _speech.Volume = 0; _speech.SpeakAsync(" "); _speech.Volume = 100; } catch { }
             }
             try {
-                string v = GetKey_("Zhijie.Voice","Name","系统默认");
+                string v = Get("Zhijie.Voice","Name","系统默认");
                 if (!string.IsNullOrWhiteSpace(v) && v != "系统默认") {
                     // 已失效的旧音色配置，改为跟随系统默认
                     if (v == "Microsoft Zira Desktop") {

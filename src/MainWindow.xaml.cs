@@ -24,7 +24,7 @@ namespace RalbeTra
 {
     public partial class MainWindow : Window
     {
-        public string Args_StartupFile;
+        public string StartupFile;
         private readonly List<ChapterInfo> _chapters = new List<ChapterInfo>();
         private readonly DispatcherTimer _autoTimer;
 
@@ -148,7 +148,7 @@ namespace RalbeTra
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern uint RegisterWindowMessage(string lpString);
 
-        private const int HOTKEY_ID = 0x312;
+        private const int WM_HOTKEY = 0x312;
 
         private uint _showExistingMsg;
 
@@ -192,7 +192,7 @@ namespace RalbeTra
             _autoTimer = new DispatcherTimer();
             _autoTimer.Tick += AutoReadCycle;
             // InitStyle ran before this timer existed, so the interval is set again here.
-            _autoTimer_interval();
+            SetAutoTimerInterval();
             _autoTimer.Start();
 
 
@@ -232,9 +232,9 @@ namespace RalbeTra
             // registers as the active device and could sign out an existing terminal).
             RefreshMembershipOnStartup();
             RalbeTra.Update.UpdateCheck.Silent(this, _store);
-            if (!string.IsNullOrEmpty(Args_StartupFile) && File.Exists(Args_StartupFile))
+            if (!string.IsNullOrEmpty(StartupFile) && File.Exists(StartupFile))
             {
-                OpenText(Args_StartupFile, 0);
+                OpenText(StartupFile, 0);
                 return;
             }
 
@@ -383,10 +383,6 @@ namespace RalbeTra
         {
             _store.SetKey(Sec(s), k, v.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         }
-        private string GetKey_(string s, string k, string d)
-        {
-            return _store.GetKey(Sec(s), k, d);
-        }
 
         /// <summary>
         /// Returns null, meaning keep the default font, when no name is set, when the name means
@@ -480,14 +476,14 @@ namespace RalbeTra
             Width = Int(Get("Style", "Width", "525"));
             ApplyResizeGrip();
             InitModStyle();
-            _autoTimer_interval();
+            SetAutoTimerInterval();
         }
 
         /// <summary>
         /// The interval is 20 ms × (10 - speed), with speed clamped to 1..9. Speed 2 gives 160 ms,
         /// 9 gives 20 ms, and 0 behaves as 1 (180 ms).
         /// </summary>
-        private void _autoTimer_interval()
+        private void SetAutoTimerInterval()
         {
             // Higher "AutoSpeed" value = faster. 1 = slowest, 9 = fastest.
             if (_autoTimer != null)
@@ -720,7 +716,7 @@ namespace RalbeTra
                 handle = true;
                 return IntPtr.Zero;
             }
-            if (msg == HOTKEY_ID)
+            if (msg == WM_HOTKEY)
             {
                 switch ((int)wParam)
                 {
@@ -4032,8 +4028,8 @@ namespace RalbeTra
             {
                 if (_hwnd == IntPtr.Zero)
                     return;
-                int dark = 1;
-                DwmSetWindowAttribute(_hwnd, 33, ref dark, 4);
+                int corner = 1;
+                DwmSetWindowAttribute(_hwnd, 33, ref corner, 4);
                 int border = -2;
                 DwmSetWindowAttribute(_hwnd, 34, ref border, 4);
             }
