@@ -85,20 +85,19 @@ namespace RalbeTra
                 }
             }
 
-            var arguments = e.Args ?? new string[0];
-            for (int i = 0; i < arguments.Length; i++)
+            for (int i = 0; i < args.Length; i++)
             {
-                if (arguments[i] == "--open" || arguments[i] == "-o") { if (i + 1 < arguments.Length) _startupFile = arguments[i + 1]; }
-                if (arguments[i] == "--settings") _openSettings = true;
-                if (arguments[i] == "--data-dir" && i + 1 < arguments.Length) { _dataDirOverride = arguments[i + 1]; i++; }
-                if (arguments[i] == "--voice") _openVoice = true;
+                if (args[i] == "--open" || args[i] == "-o") { if (i + 1 < args.Length) _startupFile = args[i + 1]; }
+                if (args[i] == "--settings") _openSettings = true;
+                if (args[i] == "--data-dir" && i + 1 < args.Length) { _dataDirOverride = args[i + 1]; i++; }
+                if (args[i] == "--voice") _openVoice = true;
                 // Negative delays are accepted here and clamped to 0 where the timer is built. The
                 // delay alone does not open settings.
-                int d; if (arguments[i] == "--settings-delay" && i + 1 < arguments.Length && int.TryParse(arguments[i + 1], out d)) _settingsDelayMs = d;
+                int d; if (args[i] == "--settings-delay" && i + 1 < args.Length && int.TryParse(args[i + 1], out d)) _settingsDelayMs = d;
             }
             // A bare first argument that is an existing file opens it, e.g. "reader.exe
             // book.epub".
-            if (_startupFile == null && arguments.Length > 0 && File.Exists(arguments[0])) _startupFile = arguments[0];
+            if (_startupFile == null && args.Length > 0 && File.Exists(args[0])) _startupFile = args[0];
 
             string exeDir = AppDomain.CurrentDomain.BaseDirectory;
             string startupSettingsPath = Path.Combine(exeDir, "startup.settings");
@@ -112,7 +111,7 @@ namespace RalbeTra
             // Used only when no file came from arguments, and only if the named file exists.
             if (string.IsNullOrEmpty(_startupFile) && File.Exists(startupPath))
             {
-                try { string fileFromArgs = File.ReadAllText(startupPath).Trim(); File.Delete(startupPath); if (File.Exists(fileFromArgs)) _startupFile = fileFromArgs; } catch { }
+                try { string bookPath = File.ReadAllText(startupPath).Trim(); File.Delete(startupPath); if (File.Exists(bookPath)) _startupFile = bookPath; } catch { }
             }
 
             // A relative --data-dir is resolved against the current working directory.

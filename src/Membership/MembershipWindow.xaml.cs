@@ -116,14 +116,14 @@ namespace RalbeTra.Membership
 
             // This raises Tab_Checked, which shows the account page and cancels any scan.
             tabAccount.IsChecked = true;
-            Brush soft = (Brush)FindResource("Ixtara.Text");
+            Brush normal = (Brush)FindResource("Ixtara.Text");
             Brush warn = (Brush)FindResource("Ixtara.Brush.Warn");
             Brush ok = (Brush)FindResource("Ixtara.Brush.Success");
             valUserId.Text = _client.CachedUserId;
             valPhone.Text = _client.CachedIdentityMask;
-            valState.Foreground = soft;
-            valExpire.Foreground = soft;
-            valRemain.Foreground = soft;
+            valState.Foreground = normal;
+            valExpire.Foreground = normal;
+            valRemain.Foreground = normal;
             // Lifetime entitlement ignores the expiry date entirely.
             if (_client.CachedLifetime == 1)
             {

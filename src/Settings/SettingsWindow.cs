@@ -74,8 +74,8 @@ namespace RalbeTra.Settings
             for (int i = 0; i < titles.Length; i++)
             {
                 var sp = new StackPanel();
-                var _fg = (Brush)(FindResource("Ixtara.Text") ?? System.Windows.Media.Brushes.Black);
-                sp.Children.Add(new TextBlock { Text = titles[i], FontSize = 13, Foreground = _fg });
+                var fg = (Brush)(FindResource("Ixtara.Text") ?? System.Windows.Media.Brushes.Black);
+                sp.Children.Add(new TextBlock { Text = titles[i], FontSize = 13, Foreground = fg });
                 var item = new ListBoxItem { Content = sp, Tag = i };
                 _navItems[i] = item;
                 lbNav.Items.Add(item);
