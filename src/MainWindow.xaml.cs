@@ -972,7 +972,7 @@ namespace RalbeTra
             UpdateLinkInfo();
         }
 
-        // ================== 单行 / 多行 切换（自建实现） ==================
+        // ================== 单行 / 多行 切换 ==================
         private int _multiAutoPx = 0;
 
 
@@ -2333,7 +2333,7 @@ namespace RalbeTra
             prgRead.Value = pct;
         }
 
-        // ================== v1.1: 章节 / 预计剩余 / 专注 ==================
+        // ================== 章节 / 预计剩余 / 专注 ==================
         private int CurrentChapterIndex()
         {
             // Chapters are in line order, so this finds the last one starting at or before the
