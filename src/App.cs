@@ -119,7 +119,7 @@ namespace RalbeTra
 
             EngineServices.Current.Paths = new FileAppPaths { Root = dataDir };
             EngineServices.Current.Log = new FileLog(Path.Combine(dataDir, "log", "app.log"));
-            EngineServices.Current.EpubToPlainText = new Func<string, string>(new EpubTextLoader().Load);
+            EngineServices.Current.EpubToPlainText = new EpubTextLoader().Load;
 
             var store = new SqliteStore(Path.Combine(dataDir, "db5.data"));
             // The schema is ensured before legacy tables are dropped, and the log must already be
@@ -140,8 +140,7 @@ namespace RalbeTra
                 win.OpenVoice();
             if (_openSettings)
             {
-                DispatcherTimer timer = null;
-                timer = new DispatcherTimer
+                DispatcherTimer timer = new DispatcherTimer
                 {
                     Interval = TimeSpan.FromMilliseconds(_settingsDelayMs < 0 ? 0 : _settingsDelayMs)
                 };

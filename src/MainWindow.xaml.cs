@@ -1109,7 +1109,7 @@ namespace RalbeTra
                     tf,
                     CfgFontSize > 0 ? CfgFontSize : lblInfo.FontSize,
                     lblInfo.Foreground,
-                    System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip) { };
+                    System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip);
                 return ft.Width;
             }
             catch
@@ -1466,7 +1466,7 @@ namespace RalbeTra
                     System.Windows.FlowDirection.LeftToRight,
                     typeFace,
                     fontSize,
-                    System.Windows.Media.Brushes.Black) { };
+                    System.Windows.Media.Brushes.Black);
 
                 if (ft.Width > width && i > 0)
                 {
@@ -2523,7 +2523,7 @@ namespace RalbeTra
                 // popup.
                 b.Click += delegate
                 {
-                    CommandItem item = (CommandItem)((Button)b).Tag;
+                    CommandItem item = (CommandItem)b.Tag;
                     CloseInkMenu();
                     RunCommand(item.Id);
                 };

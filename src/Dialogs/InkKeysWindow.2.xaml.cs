@@ -52,7 +52,7 @@ namespace RalbeTra.Dialogs
                 // An empty Def falls back to DefaultOf; rows without a key are skipped entirely.
                 r.Letter = _store.GetKey("Ixtara.Key", r.Key, string.IsNullOrEmpty(r.Def) ? DefaultOf(r.Key) : r.Def);
                 if (r.ModName != null)
-                    r.Modifier = _store.GetKey("Ixtara.Key", r.ModName, r.Key.StartsWith("KeyBoss") ? "Alt" : "Alt");
+                    r.Modifier = _store.GetKey("Ixtara.Key", r.ModName, "Alt");
             }
             Render();
         }

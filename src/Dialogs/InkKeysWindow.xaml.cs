@@ -55,7 +55,7 @@ namespace RalbeTra.Dialogs
                 if (row.ModName != null)
                 {
                     // With nothing stored, the modifier falls back to Alt.
-                    row.Modifier = _store.GetKey("Ixtara.Key", row.ModName, row.Key.StartsWith("KeyBoss") ? "Alt" : "Alt");
+                    row.Modifier = _store.GetKey("Ixtara.Key", row.ModName, "Alt");
                 }
             }
             Render();
