@@ -104,7 +104,7 @@ namespace RalbeTra.Settings
         {
             // 全键下拉（上/下/左/右/快捷键2/自动2/语音2）
             foreach (var cb in new[] { ddlKeyUp, ddlKeyDown, ddlKeyLeft, ddlKeyRight, ddlKeyBoss2, ddlKeyAuto2, ddlKeyVoice2 })
-                BindCommBoxKey(cb);
+                BindComboBoxKey(cb);
             // 组合键前缀下拉
             foreach (var cb in new[] { ddlKeyBoss1, ddlKeyAuto1, ddlKeyVoice1 })
             {
@@ -119,7 +119,7 @@ namespace RalbeTra.Settings
         /// The list holds 26 letters, 10 digits and 5 named keys, 41 items in all. Their Content
         /// strings are exactly what SetComboText matches and ComboText saves.
         /// </summary>
-        private static void BindCommBoxKey(ComboBox cb)
+        private static void BindComboBoxKey(ComboBox cb)
         {
             const string letters = "ABCDEFGHIJKLMNOPQRSTUVWXYZ1234567890";
             for (int i = 0; i < letters.Length; i++)
