@@ -76,10 +76,8 @@ namespace RalbeTra.Settings
                     BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1),
                     Background = new SolidColorBrush(color), Cursor = Cursors.Hand, ToolTip = c
                 };
-                // Copy into a local so each handler writes its own cell's string.
-                var captured = c;
                 // Setting the text raises TextChanged, which also updates the preview.
-                cell.MouseLeftButtonDown += (s, e) => _hex.Text = captured;
+                cell.MouseLeftButtonDown += (s, e) => _hex.Text = c;
                 wrap.Children.Add(cell);
             }
             root.Children.Add(new ScrollViewer { Content = wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
