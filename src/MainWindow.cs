@@ -347,8 +347,7 @@ namespace RalbeTra
                 MinHeight = MaxHeight = Height;
             } else {
                 // Window height is snapped down to whole rows plus 5 px padding. For example, 275
-                // with 25 px rows gives 11 rows and 280? No: 11 × 25 + 5 = 280 is what the window
-                // gets, since 275 / 25 = 11.
+                // with 25 px rows gives 11 rows, so the window gets 11 × 25 + 5 = 280.
                 int h = _thisHeight > 0 ? _thisHeight : Int(Get("Style", "Height", "275"));
                 _mutLineCnt = Math.Max(1, h / _mutHeight);
                 MinHeight = _mutHeight + 5;
